@@ -7,7 +7,8 @@ import socket, socketserver, sqlite3, struct, sys, threading
 db = sqlite3.connect(sys.argv[1], check_same_thread=False, isolation_level=None)
 if not db.execute('select 1 from sqlite_master').fetchone():
     db.executescript(open(sys.argv[2]).read().replace(' identity', ''))
-NVARCHAR = b'\xe7\x40\x1f\x09\x04\xd0\x00\x34'
+COLLATION = b'\x09\x04\xd0\x00\x34'
+NVARCHAR = b'\xe7\x40\x1f' + COLLATION
 
 
 def text(s):
@@ -65,7 +66,7 @@ class TDS(socketserver.BaseRequestHandler):
                 body = struct.pack('>BHHBHHB', 0, 11, 6, 1, 17, 1, 0xFF) + b'\x10\0\x03\xe8\0\0\2'
             elif kind == 0x10:
                 ack = b'\1\x74\0\0\4' + name('sqlserver') + b'\x10\0\x03\xe8'
-                body = b'\xe3\x08\0\7\5\x09\x04\xd0\x00\x34\0' + b'\xad' + struct.pack('<H', len(ack)) + ack + done(0)
+                body = b'\xe3\x08\0\7\5' + COLLATION + b'\0\xad' + struct.pack('<H', len(ack)) + ack + done(0)
             elif kind == 0x01:
                 body = run(data[struct.unpack_from('<I', data)[0]:].decode('utf-16-le'), {})
             else:
