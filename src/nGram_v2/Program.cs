@@ -36,6 +36,7 @@ namespace nGramer
                 foreach (string s in sentences)
                 {
                     Console.WriteLine(s);
+                    if (curId == "") continue; // text before the first lead (a header) has no lead to store under
                     string[] words = s.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < words.Length; i+=1)
                     { 
