@@ -16,22 +16,22 @@ namespace nGramer
             string curId = "";
             foreach (string line in _lines)
             {
-                string[] pack1 = line.Split(',');
-                string part1 = pack1[0].Trim('"');
+                string[] fields = line.Split(',');
+                string idField = fields[0].Trim('"');
                 int id = 0;
-                string part2 = "";
-                if (int.TryParse(part1, out id))
+                string text = "";
+                if (int.TryParse(idField, out id))
                 {
-                    curId = part1;
-                    part2 = line.Replace("\"" + curId + "\",", "").Trim('"').Replace("\\","");
+                    curId = idField;
+                    text = line.Replace("\"" + curId + "\",", "").Trim('"').Replace("\\","");
                 }
                 else
                 {
-                    part2 = line.Trim('"').Replace("\\", "");
+                    text = line.Trim('"').Replace("\\", "");
                 }
 
 
-                string[] sentences = part2.Split(new string[] {",","\r\n",".", }, StringSplitOptions.RemoveEmptyEntries);
+                string[] sentences = text.Split(new string[] {",","\r\n",".", }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string s in sentences)
                 {
